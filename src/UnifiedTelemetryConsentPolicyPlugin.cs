@@ -38,6 +38,7 @@ namespace NGA.TelemetryConsentPlugin
         readonly IRegistryLocalMachine _registryWrapper = RegistryWrapper.LocalMachine;
         private bool _disposed = false;
         private IRegistryWatcher? _registryWatcher;
+        private readonly SemaphoreSlim _retrieveLock = new SemaphoreSlim(1, 1);
         private bool PluginStopped
         {
             get => _pluginStopped;
@@ -105,30 +106,39 @@ namespace NGA.TelemetryConsentPlugin
                 return;
             }
 
-            if (_registryWrapper.SubKeyExists(UnifiedTelemetryConsentPolicyPath))
+            // One read at a time, so a value that several triggers find is passed on and deleted once.
+            await _retrieveLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+            try
             {
-                // int.MinValue stands for a missing value. Absence is not logged and leaves the
-                // key untouched.
-                int telemetryConsentValueRegistry = _registryWrapper.GetRegKeyInt(UnifiedTelemetryConsentPolicyPath, UnifiedTelemetryConsentPolicyValue,int.MinValue);
-                if (telemetryConsentValueRegistry == int.MinValue)
+                if (_registryWrapper.SubKeyExists(UnifiedTelemetryConsentPolicyPath))
                 {
-                    return;
+                    // int.MinValue stands for a missing value. Absence is not logged and leaves the
+                    // key untouched.
+                    int telemetryConsentValueRegistry = _registryWrapper.GetRegKeyInt(UnifiedTelemetryConsentPolicyPath, UnifiedTelemetryConsentPolicyValue,int.MinValue);
+                    if (telemetryConsentValueRegistry == int.MinValue)
+                    {
+                        return;
+                    }
+                    _log.Info($"{nameof(RetrieveConsentAsync)} The user telemetry consent value from the registry: {telemetryConsentValueRegistry}");
+                    // Only 0 (no) and 1 (yes) are accepted. Any other number, such as 2 or -1, is
+                    // logged and left in place.
+                    if (telemetryConsentValueRegistry != 0 && telemetryConsentValueRegistry != 1)
+                    {
+                        _log.Info("RetrieveConsentAsync Invalid value found in the registry");
+                        return;
+                    }
+                    // The update runs before the delete, so if it throws, the value stays in the
+                    // registry and is read again on the next trigger.
+                    await _telemetryConsent.UpdateTelemetryConsentAsync(telemetryConsentValueRegistry == 1, cancellationToken).ConfigureAwait(false);
+                    // The value is removed only after a valid choice has been passed on, so each
+                    // policy setting is applied once.
+                    _registryWrapper.DeleteValue(UnifiedTelemetryConsentPolicyPath, UnifiedTelemetryConsentPolicyValue,registrySetter:true);
+                    _log.Trace($"Successfully deleted the registry entry for {UnifiedTelemetryConsentPolicyPath}");
                 }
-                _log.Info($"{nameof(RetrieveConsentAsync)} The user telemetry consent value from the registry: {telemetryConsentValueRegistry}");
-                // Only 0 (no) and 1 (yes) are accepted. Any other number, such as 2 or -1, is
-                // logged and left in place.
-                if (telemetryConsentValueRegistry != 0 && telemetryConsentValueRegistry != 1)
-                {
-                    _log.Info("RetrieveConsentAsync Invalid value found in the registry");
-                    return;
-                }
-                // The update runs before the delete, so if it throws, the value stays in the
-                // registry and is read again on the next trigger.
-                await _telemetryConsent.UpdateTelemetryConsentAsync(telemetryConsentValueRegistry == 1, cancellationToken).ConfigureAwait(false);
-                // The value is removed only after a valid choice has been passed on, so each
-                // policy setting is applied once.
-                _registryWrapper.DeleteValue(UnifiedTelemetryConsentPolicyPath, UnifiedTelemetryConsentPolicyValue,registrySetter:true);
-                _log.Trace($"Successfully deleted the registry entry for {UnifiedTelemetryConsentPolicyPath}");
+            }
+            finally
+            {
+                _retrieveLock.Release();
             }
         }
 
@@ -156,7 +166,7 @@ namespace NGA.TelemetryConsentPlugin
                         await RetrieveConsentAsync().ConfigureAwait(false);
                     }
                 }
-            });
+            }).ContinueWith(t => _log.Error(t.Exception!.GetBaseException(), "Exception occurred in TelemetryPluginConditionChangeHandler "), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <inheritdoc/>
@@ -187,13 +197,13 @@ namespace NGA.TelemetryConsentPlugin
                 if (_telemetryConsent is IFrameworkPluginConditionNotification telConsent)
                 {
                     // Later condition changes of the consent component repeat the read, for
-                    // example once it reaches its running state.
+                    // example once it reaches its running state, until the plug-in stops.
                     telConsent.PluginConditionChangeHandler += TelemetryPluginConditionChangeHandler;
                 }
                 // This runs once directly, so a value that was already present at startup is
                 // handled without waiting for a condition change.
                 TelemetryPluginConditionChangeHandler(null, EventArgs.Empty);
-            });
+            }).ContinueWith(t => _log.Error(t.Exception!.GetBaseException(), "Exception occurred in OnStartPlugin "), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <inheritdoc/>
@@ -208,8 +218,12 @@ namespace NGA.TelemetryConsentPlugin
             }
             if (_registryWatcher != null)
             {
-                // Stopping only detaches the handler. The watcher itself is released in Dispose.
+                // Stopping only detaches the handlers. The watcher itself is released in Dispose.
                 _registryWatcher.Changed -= OnWatcherChangedEvent;
+            }
+            if (_telemetryConsent is IFrameworkPluginConditionNotification telConsent)
+            {
+                telConsent.PluginConditionChangeHandler -= TelemetryPluginConditionChangeHandler;
             }
             PluginStopped = true;
         }
@@ -220,8 +234,9 @@ namespace NGA.TelemetryConsentPlugin
         private void OnWatcherChangedEvent(object? sender, EventArgs e)
         {
             _log.Trace($"RegistryWatcher event is raised now");
-            // The read is started without waiting for it, so the watcher callback returns at once.
-            RetrieveConsentAsync().ConfigureAwait(false);
+            // The read is started without waiting for it, so the watcher callback returns at once;
+            // a failure is logged.
+            RetrieveConsentAsync().ContinueWith(t => _log.Error(t.Exception!.GetBaseException(), "Exception occurred in OnWatcherChangedEvent "), TaskContinuationOptions.OnlyOnFaulted);
         }
         /// <summary>
         /// Dispose method 
@@ -246,6 +261,10 @@ namespace NGA.TelemetryConsentPlugin
                     // we unhook the Changed event handler
                     _registryWatcher.Changed -= OnWatcherChangedEvent;
                     _registryWatcher.Dispose();
+                }
+                if (_telemetryConsent is IFrameworkPluginConditionNotification telConsent)
+                {
+                    telConsent.PluginConditionChangeHandler -= TelemetryPluginConditionChangeHandler;
                 }
             }
             _disposed = true;
