@@ -152,8 +152,7 @@ namespace NGA.TelemetryConsentPlugin
                 // return null.
                 if(_telemetryConsent == null)
                 {
-                    var consentPlugin = await _agent.PluginManager.FindPluginByTypeAsync<ITelemetryConsentUpdate>().ConfigureAwait(false);
-                    _telemetryConsent = consentPlugin;
+                    _telemetryConsent = await _agent.PluginManager.FindPluginByTypeAsync<ITelemetryConsentUpdate>().ConfigureAwait(false);
                 }
 
                 if (_telemetryConsent is IFrameworkPluginConditionNotification telConsent)
@@ -191,8 +190,7 @@ namespace NGA.TelemetryConsentPlugin
             {
                 if(_telemetryConsent == null)
                 {
-                    var consentPlugin = await _agent.PluginManager.FindPluginByTypeAsync<ITelemetryConsentUpdate>().ConfigureAwait(false);
-                    _telemetryConsent = consentPlugin;
+                    _telemetryConsent = await _agent.PluginManager.FindPluginByTypeAsync<ITelemetryConsentUpdate>().ConfigureAwait(false);
                 }
                 if (_telemetryConsent is IFrameworkPluginConditionNotification telConsent)
                 {
